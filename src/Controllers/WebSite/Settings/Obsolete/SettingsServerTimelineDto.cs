@@ -1,0 +1,25 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete
+{
+    /// <summary>
+    /// Serialized timeline form; the default home is stored as null so that it is left out.
+    /// </summary>
+    public class SettingsServerTimelineDto
+    {
+        public string SchemaName { get; set; }
+
+        public string Home { get; set; }
+
+        public static SettingsServerTimelineDto Create(SettingsServerTimeline timeline)
+        {
+            if (timeline != null)
+            {
+                return new SettingsServerTimelineDto
+                {
+                    SchemaName = timeline.SchemaName,
+                    Home = timeline.Home == SettingsServerTimeline.DefaultHome ? null : timeline.Home,
+                };
+            }
+            return null;
+        }
+    }
+}
