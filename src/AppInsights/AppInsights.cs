@@ -29,9 +29,9 @@ public static class AppInsightsConfigurationExtensions
 			{
 				builder.Use(a => new ExtendedSamplingTelemetryProcessor(a, settings.ExcludedCategories, settings.ExcludedMinSeverityLevel));
 			}
-			// Types are joined with semicolons' alternative here, commas; for example
-			// ["Request","Trace"] becomes "Request,Trace".
-			string excludedTypes = settings.ExcludedTypes == null ? null : string.Join(",", settings.ExcludedTypes);
+			// Types are joined with semicolons, the separator UseSampling splits on; for example
+			// ["Request","Trace"] becomes "Request;Trace".
+			string excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
 			builder
 				.UseSampling(settings.Percentage.Value, excludedTypes)
 				.Build();

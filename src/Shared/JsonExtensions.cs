@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace Oblatix.ManicTime.Shared
+{
+    public static class JsonExtensions
+    {
+        public static string ToJson(this object value)
+        {
+            return JsonConvert.SerializeObject(value);
+        }
+    }
+}
