@@ -1,7 +1,12 @@
 using Autofac;
+using Microsoft.AspNetCore.Authentication;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Multitenancy;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
@@ -10,6 +15,15 @@ builder.Services.AddControllers().AddNewtonsoftJson();
 // first and so switch it off.
 builder.Services.AddApplicationInsightsTelemetry(o => o.EnableAdaptiveSampling = false);
 builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("AppInsights:Sampling"));
+builder.Services.AddAuthentication(HeaderAuthenticationHandler.Scheme)
+    .AddScheme<AuthenticationSchemeOptions, HeaderAuthenticationHandler>(HeaderAuthenticationHandler.Scheme, null);
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddSingleton<Database>();
+builder.Services.AddSingleton<GlobalAppSettings>();
+builder.Services.AddSingleton<IMultitenancySettings>(s => s.GetRequiredService<GlobalAppSettings>());
+builder.Services.AddScoped(s => s.GetRequiredService<GlobalAppSettings>().GetSnapshot());
+builder.Services.AddSingleton<IAuthorizer, Authorizer>();
+builder.Services.AddSingleton<LicenseProvider>();
 
 // The key material that KeyMaterialSetup would read is hidden, so the key and IV come from
 // configuration.
@@ -17,6 +31,7 @@ TripleDesCipher.SetKey(Convert.FromBase64String(builder.Configuration["Encryptio
 TripleDesCipher.SetIv(Convert.FromBase64String(builder.Configuration["Encryption:Iv"]));
 
 var app = builder.Build();
+app.Services.GetRequiredService<Database>();
 app.Use(async (context, next) =>
 {
     try
@@ -35,6 +50,8 @@ app.Use(async (context, next) =>
 app.UseMiddleware<ApiHomeMiddleware>();
 app.UseRouting();
 app.ConfigureAppInsights();
+app.UseAuthentication();
+app.UseAuthorization();
 app.MapControllers();
 app.Run();
 

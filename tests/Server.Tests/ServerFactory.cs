@@ -10,7 +10,7 @@ namespace Server.Tests;
 /// </summary>
 public class ServerFactory : WebApplicationFactory<Program>
 {
-    public string DataFolder { get; } = Directory.CreateTempSubdirectory().FullName;
+    public string DataFolder { get; init; } = Directory.CreateTempSubdirectory().FullName;
     public Dictionary<string, string> Settings { get; } = new();
     public Action<IServiceCollection> TestServices { get; set; }
 

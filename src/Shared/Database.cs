@@ -1,0 +1,48 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+
+namespace Oblatix.ManicTime.Shared
+{
+    /// <summary>
+    /// The server's one SQLite database; the tables are created when the server starts.
+    /// </summary>
+    public class Database
+    {
+        private const string Schema = @"
+CREATE TABLE IF NOT EXISTS Setting (ScopeType TEXT NOT NULL, ScopeId TEXT NOT NULL, Key TEXT NOT NULL, Value TEXT NOT NULL,
+    PRIMARY KEY (ScopeType, ScopeId, Key));";
+
+        private readonly string _connectionString;
+
+        public Database(IConfiguration configuration)
+        {
+            var path = Path.GetFullPath(configuration["Database:Path"]);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            _connectionString = new SqliteConnectionStringBuilder { DataSource = path }.ToString();
+            using var connection = Open();
+            Execute(connection, Schema);
+        }
+
+        public SqliteConnection Open()
+        {
+            var connection = new SqliteConnection(_connectionString);
+            connection.Open();
+            return connection;
+        }
+
+        public static int Execute(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
+        {
+            using var command = Command(connection, sql, parameters);
+            return command.ExecuteNonQuery();
+        }
+
+        public static SqliteCommand Command(SqliteConnection connection, string sql, params (string Name, object Value)[] parameters)
+        {
+            var command = connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in parameters)
+                command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            return command;
+        }
+    }
+}

@@ -1,0 +1,19 @@
+namespace Oblatix.ManicTime.Shared.Helpers
+{
+    /// <summary>
+    /// A one-to-one map that is looked up from either side.
+    /// </summary>
+    public class BiDictionary<TFirst, TSecond>
+    {
+        private readonly Dictionary<TFirst, TSecond> _byFirst = new();
+        private readonly Dictionary<TSecond, TFirst> _bySecond = new();
+
+        public void Add(TFirst first, TSecond second)
+        {
+            _byFirst.Add(first, second);
+            _bySecond.Add(second, first);
+        }
+
+        public TFirst GetBySecondOrDefault(TSecond second) => _bySecond.GetValueOrDefault(second);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Multitenancy
+{
+    public interface IMultitenancySettings
+    {
+        bool Enabled { get; }
+    }
+}
