@@ -3,10 +3,16 @@ using Microsoft.AspNetCore.Authentication;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
@@ -24,6 +30,14 @@ builder.Services.AddSingleton<IMultitenancySettings>(s => s.GetRequiredService<G
 builder.Services.AddScoped(s => s.GetRequiredService<GlobalAppSettings>().GetSnapshot());
 builder.Services.AddSingleton<IAuthorizer, Authorizer>();
 builder.Services.AddSingleton<LicenseProvider>();
+builder.Services.AddSingleton<IUserDatabase, UserDatabase>();
+builder.Services.AddSingleton<TeamDatabase>();
+builder.Services.AddSingleton<ServerRoleDatabase>();
+builder.Services.AddSingleton<ITimelineService, TimelineService>();
+builder.Services.AddSingleton<ScreenshotsDiagnosticsService>();
+builder.Services.AddSingleton<PasswordHasher>();
+builder.Services.AddSingleton<TokenGenerator>();
+builder.Services.AddSingleton<ErrorHelper>();
 
 // The key material that KeyMaterialSetup would read is hidden, so the key and IV come from
 // configuration.
@@ -32,6 +46,7 @@ TripleDesCipher.SetIv(Convert.FromBase64String(builder.Configuration["Encryption
 
 var app = builder.Build();
 app.Services.GetRequiredService<Database>();
+ApplicationLog.Logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Application");
 app.Use(async (context, next) =>
 {
     try

@@ -10,7 +10,15 @@ namespace Oblatix.ManicTime.Shared
     {
         private const string Schema = @"
 CREATE TABLE IF NOT EXISTS Setting (ScopeType TEXT NOT NULL, ScopeId TEXT NOT NULL, Key TEXT NOT NULL, Value TEXT NOT NULL,
-    PRIMARY KEY (ScopeType, ScopeId, Key));";
+    PRIMARY KEY (ScopeType, ScopeId, Key));
+CREATE TABLE IF NOT EXISTS UserRow (ManicTimeUserId INTEGER PRIMARY KEY AUTOINCREMENT, UserType TEXT, UserKey TEXT, Username TEXT,
+    DisplayName TEXT, FirstName TEXT, LastName TEXT, ExternalLogin TEXT, WindowsIdentifier TEXT, IsExternallyAuthenticated INTEGER,
+    IsSuspended INTEGER, KeepsFirstLastName INTEGER, Password TEXT, Token TEXT, CookieSecret TEXT, LockSecret TEXT,
+    PasswordResetSecret TEXT, PasswordResetDate TEXT, MailError TEXT, Status INTEGER, Deleted INTEGER, StopAssignmentProcessing INTEGER);
+CREATE TABLE IF NOT EXISTS TeamRow (TeamId INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, IndividualSettings INTEGER NOT NULL);
+CREATE TABLE IF NOT EXISTS TeamUserRow (TeamId INTEGER NOT NULL, ManicTimeUserId INTEGER NOT NULL);
+CREATE TABLE IF NOT EXISTS ServerRoleUserRow (ServerRole TEXT NOT NULL, ManicTimeUserId INTEGER NOT NULL);
+CREATE TABLE IF NOT EXISTS TimelineRow (TimelineKey TEXT PRIMARY KEY, OwnerId INTEGER, DeviceDisplayName TEXT, SchemaTypeName TEXT);";
 
         private readonly string _connectionString;
 

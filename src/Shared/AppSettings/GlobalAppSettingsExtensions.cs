@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
 
 namespace Oblatix.ManicTime.Shared.AppSettings
@@ -41,5 +42,11 @@ namespace Oblatix.ManicTime.Shared.AppSettings
         public static string GetEmailUsername(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("email.username");
 
         public static string GetEmailPassword(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("email.password");
+
+        public static List<CustomWorkTime> GetWorkTimeCustomWorkTime(this IGlobalAppSettingsSnapshot snapshot) =>
+            snapshot.Get<List<CustomWorkTime>>("workTime.customWorkTime") ?? new List<CustomWorkTime>();
+
+        public static void SetWorkTimeCustomWorkTime(this GlobalAppSettingsUpdater updater, List<CustomWorkTime> customWorkTimes) =>
+            updater.Set("workTime.customWorkTime", customWorkTimes);
     }
 }
