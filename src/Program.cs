@@ -1,6 +1,7 @@
 using Autofac;
 using Microsoft.AspNetCore.Authentication;
 using Autofac.Extensions.DependencyInjection;
+using System.DirectoryServices.AccountManagement;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Screenshots;
@@ -43,6 +44,7 @@ builder.Services.AddSingleton<ErrorHelper>();
 // configuration.
 TripleDesCipher.SetKey(Convert.FromBase64String(builder.Configuration["Encryption:Key"]));
 TripleDesCipher.SetIv(Convert.FromBase64String(builder.Configuration["Encryption:Iv"]));
+PrincipalContext.AccountsFile = Path.GetFullPath(builder.Configuration["Directory:AccountsFile"], builder.Environment.ContentRootPath);
 
 var app = builder.Build();
 app.Services.GetRequiredService<Database>();

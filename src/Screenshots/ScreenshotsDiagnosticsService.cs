@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Screenshots
@@ -8,10 +9,10 @@ namespace Oblatix.ManicTime.Server.Screenshots
         private readonly GlobalAppSettings _globalAppSettings;
         private readonly string _defaultDir;
 
-        public ScreenshotsDiagnosticsService(GlobalAppSettings globalAppSettings, IConfiguration configuration)
+        public ScreenshotsDiagnosticsService(GlobalAppSettings globalAppSettings, IConfiguration configuration, IHostEnvironment environment)
         {
             _globalAppSettings = globalAppSettings;
-            _defaultDir = configuration["Screenshots:DefaultDir"];
+            _defaultDir = Path.GetFullPath(configuration["Screenshots:DefaultDir"], environment.ContentRootPath);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
 
 namespace Oblatix.ManicTime.Shared
 {
@@ -22,9 +23,9 @@ CREATE TABLE IF NOT EXISTS TimelineRow (TimelineKey TEXT PRIMARY KEY, OwnerId IN
 
         private readonly string _connectionString;
 
-        public Database(IConfiguration configuration)
+        public Database(IConfiguration configuration, IHostEnvironment environment)
         {
-            var path = Path.GetFullPath(configuration["Database:Path"]);
+            var path = Path.GetFullPath(configuration["Database:Path"], environment.ContentRootPath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             _connectionString = new SqliteConnectionStringBuilder { DataSource = path }.ToString();
             using var connection = Open();

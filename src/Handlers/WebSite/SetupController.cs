@@ -1,5 +1,6 @@
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Settings;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Setup;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -75,7 +76,7 @@ public class SetupController : Controller {
             }
 
             if (!updateClientPassword) {
-                var deploymentFile = GlobalAppSettingsExtensions.GetDeploymentFile(sett);
+                var deploymentFile = GlobalAppSettingsExtensions.GetDeploymentContent(sett);
                 deploymentFile.ThrowWhenNull(false);
 
                 clientPassword = deploymentFile?.Server?.Password;
@@ -126,7 +127,7 @@ public class SetupController : Controller {
                         if (model.UpdateClientPassword) {
                             server.Password = model.ClientPassword;
                         } else {
-                            var deploymentFileUpdate = GlobalAppSettingsExtensions.GetDeploymentFile(_globalAppSettings.GetSnapshot());
+                            var deploymentFileUpdate = GlobalAppSettingsExtensions.GetDeploymentContent(_globalAppSettings.GetSnapshot());
                             deploymentFileUpdate.ThrowWhenNull(false);
 
                             server.Password = deploymentFileUpdate?.Server?.Password;

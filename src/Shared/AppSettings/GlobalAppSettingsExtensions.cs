@@ -1,4 +1,7 @@
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Setup;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
 
@@ -48,5 +51,29 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 
         public static void SetWorkTimeCustomWorkTime(this GlobalAppSettingsUpdater updater, List<CustomWorkTime> customWorkTimes) =>
             updater.Set("workTime.customWorkTime", customWorkTimes);
+
+        /// <summary>
+        /// The legacy deployment file.
+        /// </summary>
+        public static JsonDeploymentFile GetDeploymentFile(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<JsonDeploymentFile>("deployment.file");
+
+        public static void SetDeploymentFile(this GlobalAppSettingsUpdater updater, JsonDeploymentFile file) => updater.Set("deployment.file", file);
+
+        public static DeploymentFileDto GetDeploymentContent(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<DeploymentFileDto>("deployment.content");
+
+        public static void SetDeploymentContent(this GlobalAppSettingsUpdater updater, DeploymentFileDto content) => updater.Set("deployment.content", content);
+
+        /// <summary>
+        /// A missing deployment file that is required is not found; otherwise nothing happens.
+        /// </summary>
+        public static void ThrowWhenNull(this DeploymentFileDto file, bool required = true) => ThrowWhenMissing(file, required);
+
+        public static void VerifyAccess(this JsonDeploymentFile file, bool required = true) => ThrowWhenMissing(file, required);
+
+        private static void ThrowWhenMissing(object file, bool required)
+        {
+            if (file == null && required)
+                throw new NotFoundException("The deployment file has not been created.");
+        }
     }
 }

@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete;
-using Oblatix.ManicTime.Server.DeploymentInvariants;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 using Microsoft.AspNetCore.Authentication;
