@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
@@ -17,6 +18,7 @@ using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
+builder.Host.ConfigureContainer<ContainerBuilder>(container => container.RegisterModule<UserSettingsModule>());
 builder.Services.AddControllers().AddNewtonsoftJson();
 // Sampling is set up by ConfigureAppInsights; an adaptive sampler ahead of it would mark every item
 // first and so switch it off.
@@ -39,6 +41,8 @@ builder.Services.AddSingleton<ScreenshotsDiagnosticsService>();
 builder.Services.AddSingleton<PasswordHasher>();
 builder.Services.AddSingleton<TokenGenerator>();
 builder.Services.AddSingleton<ErrorHelper>();
+builder.Services.AddSingleton<UserService>();
+builder.Services.AddSingleton<IUserService>(s => s.GetRequiredService<UserService>());
 
 // The key material that KeyMaterialSetup would read is hidden, so the key and IV come from
 // configuration.

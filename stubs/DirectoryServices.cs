@@ -40,5 +40,43 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
+    public enum IdentityType
+    {
+        SamAccountName,
+        Sid
+    }
+
+    public class UserPrincipal : IDisposable
+    {
+        /// <summary>
+        /// The context of the account's own domain.
+        /// </summary>
+        public PrincipalContext Context { get; private init; }
+        public string SamAccountName { get; private init; }
+        public string Sid { get; private init; }
+        public string GivenName { get; private init; }
+        public string Surname { get; private init; }
+        public string DisplayName { get; private init; }
+
+        /// <summary>
+        /// The account with that name or security identifier in the context's domain; null when
+        /// there is none.
+        /// </summary>
+        public static UserPrincipal FindByIdentity(PrincipalContext context, IdentityType identityType, string identityValue)
+        {
+            var account = context.Accounts.FirstOrDefault(a =>
+                string.Equals(identityType == IdentityType.Sid ? a.Sid : a.Name, identityValue, StringComparison.OrdinalIgnoreCase));
+            return account == null ? null : new UserPrincipal
+            {
+                Context = new PrincipalContext(ContextType.Domain, account.Domain), SamAccountName = account.Name, Sid = account.Sid,
+                GivenName = account.GivenName, Surname = account.Surname, DisplayName = account.DisplayName
+            };
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
     internal record DirectoryAccount(string Domain, string Name, string Password, string Sid, string GivenName, string Surname, string DisplayName);
 }

@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<ServerUser> CreateUserAsync (
+    public async Task<ServerUser> CreateManicTimeUserAsync (
         IUserSource user,
         CancellationToken cancellationToken)
     {
@@ -109,6 +109,6 @@ public partial class UserService : IUserService
 
         await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
 
-        await RemoveAllUserReferencesAsync(userId, cancellationToken).ConfigureAwait(false);
+        await RemoveAllUserReferences(userId, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -72,7 +72,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
         }
 
-        public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+        public async Task<ServerUser> GetByKeyAsync(IUserSource userSource, CancellationToken cancellationToken)
         {
             using (Profiler.Task("UserService.GetAsync"))
             {

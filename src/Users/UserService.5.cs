@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.ExternalIntegrations.Auth0;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -11,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+        public async Task<GetOrCreateUserResult> GetOrCreateUserByKeyAsync(IUserSource userSource, CancellationToken cancellationToken)
         {
             using (Profiler.Task(nameof(UserService) + "." + nameof(GetOrCreateUserAsync)))
                 using (await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false))
@@ -34,7 +33,7 @@ namespace Oblatix.ManicTime.Server.Users
                             user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "", details.Name ?? "");
 
                             user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-                            return new GetOrCreateUserResult(user, false);
+                            return new GetOrCreateUserResult(user, true);
                         }
                     }
                     else
@@ -47,25 +46,25 @@ namespace Oblatix.ManicTime.Server.Users
                         }
                     }
 
-                    return new GetOrCreateUserResult(user, true);
+                    return new GetOrCreateUserResult(user, false);
             }
         }
 
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
+        public async Task<ServerUser[]> GetOrCreateUsersByKeyAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
         {
             using (Profiler.Task(nameof(UserService) + "." + nameof(GetOrCreateUsersAsync)))
             {
                 List<ServerUser> users = new();
                 foreach (var userSource in userSources)
                 {
-                    var result = await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
+                    var result = await GetOrCreateUserByKeyAsync(userSource, cancellationToken).ConfigureAwait(false);
                     users.Add(result.ServerUser);
                 }
                 return users.ToArray();
             }
         }
 
-        public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        public async Task<ServerUser?> LockUserWithSecretAsync(IUserSource user, CancellationToken cancellationToken)
         {
             using (Profiler.Task(nameof(UserService) + "." + nameof(LockUserAsync)))
             {

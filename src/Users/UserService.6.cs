@@ -17,7 +17,7 @@ namespace Oblatix.ManicTime.Server.Users
             foreach (var deletedUser in deletedUsers)
             {
                 // Users are processed one at a time, so one failure stops the rest.
-                await RemoveAllUserReferencesAsync(deletedUser.UserId, cancellationToken);
+                await RemoveAllUserReferences(deletedUser.UserId, cancellationToken);
             }
         }
 

@@ -19,7 +19,7 @@ public partial class UserService : IUserService
     {
         using (Profiler.Task("UserService.RemoveAllUserReferences"))
         {
-            await DeleteUserTimelinesAsync(userId, cancellationToken).ConfigureAwait(false);
+            await DeleteTimelinesAsync(userId, cancellationToken).ConfigureAwait(false);
 
             await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(userId, cancellationToken);
 
@@ -33,7 +33,7 @@ public partial class UserService : IUserService
                     await _teamDatabase.SaveAsync(team.RemoveMember(userId), cancellationToken).ConfigureAwait(false);
             }
 
-            await DeleteCustomWorkTimeSettingsAsync(userId, cancellationToken).ConfigureAwait(false);
+            await DeleteWorkTimeSettingsAsync(userId, cancellationToken).ConfigureAwait(false);
 
             await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(userId.ToString(), cancellationToken).ConfigureAwait(false);
 

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Email;
 using Oblatix.ManicTime.Shared.Extensions;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;

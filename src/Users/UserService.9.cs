@@ -5,10 +5,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Mail;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Cache;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -16,7 +14,7 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+        public async Task<ServerUser> UnlockUserWithSecretAsync(IUserSource user, CancellationToken cancellationToken)
         {
             using (Profiler.Task("UserService.UnlockUserAsync"))
             {
@@ -69,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Users
                 MemoryMarshal.AsBytes(actual.AsSpan()));
         }
 
-        private async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
+        public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
         {
             using (Profiler.Task("UserService.SetMailErrorAsync"))
             {
@@ -89,7 +87,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
         }
 
-        public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, 
+        public async Task UpdateNamesFromActiveDirectoryBySecurityIdAsync(IEnumerable<ServerUser> users, 
             CancellationToken cancellationToken)
         {
             using (Profiler.Task("UserService.UpdateNamesFromActiveDirectory"))

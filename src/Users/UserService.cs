@@ -268,6 +268,15 @@ public partial class UserService : IUserService
         return await CreateUserAsync(user: newUser, passwordHash: null, cancellationToken: cancellationToken);
     }
 
+    /// <summary>
+    /// Saves a new user with the given password hash.
+    /// </summary>
+    public async Task<ServerUser> CreateUserAsync(ServerUser user, string passwordHash, CancellationToken cancellationToken)
+    {
+        user.Password = passwordHash;
+        return await _userDatabase.SaveAsync(user, cancellationToken);
+    }
+
 
 
     /// <summary>
