@@ -1,7 +1,7 @@
-using Autofac;
-using Microsoft.AspNetCore.Authentication;
-using Autofac.Extensions.DependencyInjection;
 using System.DirectoryServices.AccountManagement;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authentication;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Screenshots;
@@ -24,8 +24,8 @@ builder.Services.AddControllers().AddNewtonsoftJson();
 // first and so switch it off.
 builder.Services.AddApplicationInsightsTelemetry(o => o.EnableAdaptiveSampling = false);
 builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("AppInsights:Sampling"));
-builder.Services.AddAuthentication(HeaderAuthenticationHandler.Scheme)
-    .AddScheme<AuthenticationSchemeOptions, HeaderAuthenticationHandler>(HeaderAuthenticationHandler.Scheme, null);
+builder.Services.AddAuthentication(HeaderAuthenticationHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, HeaderAuthenticationHandler>(HeaderAuthenticationHandler.SchemeName, null);
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton<Database>();
 builder.Services.AddSingleton<GlobalAppSettings>();

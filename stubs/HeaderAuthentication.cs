@@ -8,7 +8,7 @@ using Microsoft.Extensions.Options;
 
 public class HeaderAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
 {
-    public const string Scheme = "Header";
+    public const string SchemeName = "Header";
 
     public HeaderAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder)
         : base(options, logger, encoder)
@@ -27,7 +27,7 @@ public class HeaderAuthenticationHandler : AuthenticationHandler<AuthenticationS
         string tenant = Request.Headers["X-Tenant"];
         if (!string.IsNullOrEmpty(tenant))
             claims.Add(new Claim("tenant", tenant));
-        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, Scheme));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme)));
+        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, SchemeName));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName)));
     }
 }
