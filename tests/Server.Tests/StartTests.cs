@@ -53,7 +53,8 @@ public class StartTests
         foreach (var item in kept.Concat(sampled))
             telemetryClient.Track(item);
 
-        Assert.Equal(kept, channel.Items);
+        // The channel also gets the app's own telemetry; only the items sent here are compared.
+        Assert.Equal(kept, channel.Items.Intersect(kept.Concat(sampled)));
     }
 
     [Fact]
