@@ -526,7 +526,7 @@ internal static class CryptoUtilities
         }
         catch (Exception ex)
         {
-            if (!RethrowErrors)
+            if (RethrowErrors)
             {
                 throw;
             }

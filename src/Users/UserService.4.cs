@@ -108,7 +108,7 @@ namespace Oblatix.ManicTime.Server.Users
                         await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
                     }
 
-                    return new GetOrCreateUserResult(user);
+                    return new GetOrCreateUserResult(user, users.Length == 0);
                 }
             }
         }

@@ -98,8 +98,8 @@ public class UserServiceTests : IDisposable
         Assert.Equal(new[] { "fay", @"CORP\ann" }, byKeys.Select(u => u.Username));
 
         var created = await Service.GetOrCreateAsync(new LoginSource("gil"), default);
-        Assert.Equal("Login User", created.User.DisplayName);
-        Assert.Equal(created.User.UserId, (await Service.GetOrCreateAsync(new LoginSource("gil"), default)).User.UserId);
+        var found = await Service.GetOrCreateAsync(new LoginSource("gil"), default);
+        Assert.Equal((true, false, "Login User", created.User.UserId), (created.IsNew, found.IsNew, created.User.DisplayName, found.User.UserId));
     }
 
     [Fact]

@@ -12,6 +12,6 @@ namespace Oblatix.ManicTime.Shared.Users
             new($"{Where} AND UserType = @userType AND UserKey = @userKey", Parameters.Append(("@userType", userType)).Append(("@userKey", userKey)).ToArray());
 
         public UserDatabaseQuery WithUserIds(params int[] userIds) =>
-            new($"{Where} AND ManicTimeUserId IN ({string.Join(",", userIds)})", Parameters);
+            new($"{Where} AND ManicTimeUserId IN ({string.Join(",", userIds.Select((_, i) => $"@userId{i}"))})", Parameters.Concat(userIds.Select((id, i) => ($"@userId{i}", (object)id))).ToArray());
     }
 }
