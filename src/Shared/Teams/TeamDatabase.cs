@@ -6,7 +6,7 @@ namespace Oblatix.ManicTime.Shared.Teams
     /// </summary>
     public class TeamDatabase
     {
-        private const string Members = "SELECT ut.rowid FROM TeamUserRow ut JOIN TeamRow t ON t.TeamId = ut.TeamId";
+        private const string Members = "FROM TeamUserRow ut JOIN TeamRow t ON t.TeamId = ut.TeamId";
         private readonly Database _database;
 
         public TeamDatabase(Database database)
@@ -17,7 +17,7 @@ namespace Oblatix.ManicTime.Shared.Teams
         public Task RemoveAllTeamMembershipsAsync(string whereClause, CancellationToken cancellationToken)
         {
             using var connection = _database.Open();
-            Database.Execute(connection, $"DELETE FROM TeamUserRow WHERE rowid IN ({Members} {whereClause})");
+            Database.Execute(connection, $"DELETE FROM TeamUserRow WHERE rowid IN (SELECT ut.rowid {Members} {whereClause})");
             return Task.CompletedTask;
         }
 
@@ -29,7 +29,7 @@ namespace Oblatix.ManicTime.Shared.Teams
         {
             using var connection = _database.Open();
             using var transaction = connection.BeginTransaction();
-            Database.Execute(connection, $"CREATE TEMP TABLE Removed AS SELECT ut.rowid AS Id, ut.TeamId FROM TeamUserRow ut JOIN TeamRow t ON t.TeamId = ut.TeamId {whereClause}");
+            Database.Execute(connection, $"CREATE TEMP TABLE Removed AS SELECT ut.rowid AS Id, ut.TeamId {Members} {whereClause}");
             Database.Execute(connection, "DELETE FROM TeamUserRow WHERE rowid IN (SELECT Id FROM Removed)");
             Database.Execute(connection, "DELETE FROM TeamRow WHERE TeamId IN (SELECT TeamId FROM Removed) AND TeamId NOT IN (SELECT TeamId FROM TeamUserRow)");
             Database.Execute(connection, "DROP TABLE Removed");
