@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
@@ -95,6 +96,20 @@ public class StartTests
         var dictionary = CryptoUtilities.DecryptDictionary(aes, CryptoUtilities.EncryptDictionary(aes, new Hashtable { ["Seats"] = 5 }));
         Assert.Equal("5", dictionary["Seats"]);
         Assert.Equal("text", CryptoUtilities.DecryptString(aes, CryptoUtilities.EncryptString(aes, "text")));
+    }
+
+    [Fact]
+    public void ReadEmbeddedResourceEntry_ReturnsTheTypesLicense()
+    {
+        var stream = new MemoryStream();
+        new BinaryFormatter().Serialize(stream, new object[] { "Lib", new Hashtable { ["System.Int32, Lib"] = "other", [" System.String, Lib"] = "key" } });
+        Assert.Equal("key", CryptoUtilities.ReadEmbeddedResourceEntry(new ResourceAssembly(stream.ToArray()), typeof(string)));
+    }
+
+    private class ResourceAssembly(byte[] licenses) : System.Reflection.Assembly
+    {
+        public override System.Reflection.AssemblyName GetName() => new("Lib");
+        public override Stream GetManifestResourceStream(string name) => name == "Lib.licenses" ? new MemoryStream(licenses) : null;
     }
 
     private class CapturingChannel : ITelemetryChannel
