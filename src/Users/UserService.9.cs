@@ -25,7 +25,7 @@ namespace Oblatix.ManicTime.Server.Users
                     throw new ArgumentException("UnlockUser arguments are missing.");
 
                 var allUsers = await _userDatabase.GetAsync(UserDatabaseQuery.AllNotMarkedAsDeleted
-                    .WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false);
+                    .WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
                 var dbUser = allUsers.SingleOrDefault();
                 if (dbUser == null || dbUser.LockSecret == null ||
                     !LockSecretMatches(TripleDesCipher.Decrypt(dbUser.LockSecret), manicTimeUser.LockSecret))

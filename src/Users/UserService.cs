@@ -117,7 +117,15 @@ public partial class UserService : IUserService
                 exception.LogException();
                 continue;
             }
-            await findByWindowsIdentifierTask;
+            try
+            {
+                await findByWindowsIdentifierTask;
+            }
+            catch (Exception) when (findByWindowsIdentifierTask.IsFaulted)
+            {
+                // loggingAction has logged it; the other users are still updated.
+                continue;
+            }
             var userFromActiveDirectory = await findByWindowsIdentifierTask;
             if (userFromActiveDirectory == null)
             {
@@ -240,7 +248,7 @@ public partial class UserService : IUserService
         // Every call loads all users and filters them in memory, so the cost grows with the total
         // number of users.
         var existingUsers = await _userDatabase.GetAllUsersAsync(cancellationToken: cancellationToken);
-        var usernameComparision = _globalAppSettings.UsernameComparisonIgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.InvariantCulture;
+        var usernameComparision = _globalAppSettings.UsernameComparisonIgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         // A stored user matches on the first of three rules: same Windows identifier, compared
         // ignoring case; same external login, using the configured username comparison; or, only
         // when neither side is externally authenticated, the same username. A source with a null

@@ -51,6 +51,7 @@ public class SetupTests
         Assert.Equal("1", await Check(client, "nobody@x.org"));
         Assert.Equal("1", await Check(client, ""));
         Assert.Equal("0", await Check(factory.SignedIn("viewer", "ModifyNotAllowed"), "nobody@x.org"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await factory.SignedIn("joe").GetAsync("/ui-api/setup/checkUser?clientUsername=bob@x.org")).StatusCode);
     }
 
     [Fact]
@@ -119,6 +120,8 @@ public class SetupTests
         Assert.Equal(("db1", "Ann-Pass1"), ((string)settings["password"]["value"], (string)settings["servers"][0]["password"]));
         Assert.Equal("true", await client.GetStringAsync(@"/ui-api/setup-obsolete/checkUser?clientUsername=CORP\ann"));
         Assert.Equal("false", await client.GetStringAsync(@"/ui-api/setup-obsolete/checkUser?clientUsername=CORP\ann&clientPassword=new&updateClientPassword=true"));
+        Assert.Equal(HttpStatusCode.Forbidden,
+            (await factory.SignedIn("joe").GetAsync(@"/ui-api/setup-obsolete/checkUser?clientUsername=CORP\ann&clientPassword=Ann-Pass1&updateClientPassword=true")).StatusCode);
 
         form[Array.IndexOf(form, "updatePassword") + 1] = "true";
         await factory.SignedIn("viewer", "CreateSetup,ModifyNotAllowed").PostAsync("/ui-api/setup-obsolete", Form(form));

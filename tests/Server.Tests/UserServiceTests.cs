@@ -77,6 +77,16 @@ public class UserServiceTests : IDisposable
         Assert.Null(await Service.GetAsync(new LoginSource("ext"), default));
         Assert.Equal(own.UserId, (await Service.GetAsync(new LoginSource("CARL@x.org"), default)).UserId);
         Assert.Equal(own.UserId, (await Service.GetByKeyAsync(Service.CreateUserSource("Carl@X.org"), default)).UserId);
+
+        using (var global = await _factory.Services.GetRequiredService<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+        {
+            global.Set("usernameComparison.ignoreCase", false);
+            await global.CommitAsync();
+        }
+        var rene = await Save("rene\u0301");
+        Assert.Null(await Service.GetAsync(new LoginSource("CARL@x.org"), default));
+        Assert.Null(await Service.GetAsync(new LoginSource("ren\u00e9"), default));
+        Assert.Equal(rene.UserId, (await Service.GetAsync(new LoginSource("rene\u0301"), default)).UserId);
     }
 
     [Fact]
@@ -238,12 +248,29 @@ public class UserServiceTests : IDisposable
             new[] { first, present, gone, unique }.Select(u => Get(u.UserId).Result.Username));
     }
 
+    /// <summary>
+    /// The directory, except that looking up "unreachable" fails as a network error would.
+    /// </summary>
+    private class UnreachableFinder : IWindowsUserFinder
+    {
+        private readonly WindowsUserFinder _directory = new();
+
+        public Task<ServerUser> FindByWindowsIdentifierAsync(string identifier, CancellationToken cancellationToken) => identifier == "unreachable"
+            ? Task.FromException<ServerUser>(new IOException("The directory cannot be reached."))
+            : _directory.FindByWindowsIdentifierAsync(identifier, cancellationToken);
+
+        public IUserSource Find(string username) => _directory.Find(username);
+        public IUserSource FindBySecurityId(string securityId) => _directory.FindBySecurityId(securityId);
+    }
+
     [Fact]
     public async Task DirectoryNames_UpdateStoredNames()
     {
         var byIdentifier = await Save("ann", u => (u.WindowsIdentifier, u.FirstName, u.LastName) = (AnnSid, "Old", "Name"));
         var unknown = await Save("zed", u => (u.WindowsIdentifier, u.FirstName) = (GoneSid, "Zed"));
-        await Service.UpdateNamesFromActiveDirectoryAsync(new[] { byIdentifier, unknown }, default);
+        var unreachable = await Save("una", u => u.WindowsIdentifier = "unreachable");
+        var service = ActivatorUtilities.CreateInstance<UserService>(_factory.Services, new UnreachableFinder());
+        await service.UpdateNamesFromActiveDirectoryAsync(new[] { unreachable, byIdentifier, unknown }, default);
         Assert.Equal(("Ann", "Lee"), ((await Get(byIdentifier.UserId)).FirstName, (await Get(byIdentifier.UserId)).LastName));
         Assert.Equal("Zed", (await Get(unknown.UserId)).FirstName);
 

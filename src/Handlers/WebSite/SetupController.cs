@@ -50,6 +50,7 @@ public class SetupController : Controller {
         if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken)) {
             return ClientValidStatus.Success;
         }
+        await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
 
         try {
             if (string.IsNullOrEmpty(clientUsername)) {

@@ -57,6 +57,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
         {
             
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken)) return true;
+            await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
             
             try
             {
