@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server
         /// </summary>
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var tuple = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var tuple = await GetTimelineDetailsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             if (tuple != null)
                 return $"Error on timeline {tuple.Item1}, {tuple.Item2}, {tuple.Item3}, {tuple.Item4}. {ex}";
             
@@ -37,7 +37,7 @@ namespace Oblatix.ManicTime.Server
         /// Returns null when the timeline is missing or any lookup fails; failures are logged and
         /// not rethrown, so building an error message never throws from here.
         /// </summary>
-        private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>> GetTimelineDetailsAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {

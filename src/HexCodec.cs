@@ -12,27 +12,27 @@ static class HexCodec
 		/// </summary>
 		static HexCodec() => hexCodes = StringResources.GetString(38623).Select((ch, i) => new {Char = ch, Value = (byte)i}).ToDictionary(a => a.Char, a => a.Value);
 
-		public static byte[] Decode(string a)
+		public static byte[] Decode(string hex)
 	{
 				// Null returns null; empty input returns an empty array.
-				if (a == null)
+				if (hex == null)
 		{
 			return null;
 		}
-				byte[] array = new byte[a.Length];
-		for (int num = 0; num < array.Length; num++)
+				byte[] array = new byte[hex.Length];
+		for (int i = 0; i < array.Length; i++)
 		{
-			array[num] = Decode(a[num]);
+			array[i] = Decode(hex[i]);
 		}
 				return array;
 	}
 
-		private static byte Decode(char a)
+		private static byte Decode(char digit)
 	{
 		// Lowercase input matches only through uppercase table keys.
-		if (!hexCodes.TryGetValue(char.ToUpper(a), out var value))
+		if (!hexCodes.TryGetValue(char.ToUpper(digit), out var value))
 		{
-			throw new ArgumentException($"Invalid digit {a} in hexadecimal number", "hex");
+			throw new ArgumentException($"Invalid digit {digit} in hexadecimal number", "hex");
 		}
 				return value;
 	}

@@ -120,7 +120,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             newDeploymentFile.General.AllowEdit = allowUserSettingsEdit;
 
 
-            ParseJsonTackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+            ParseJsonTrackingSchedule(newDeploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
             newDeploymentFile.Tracking.AwayWhenInactiveFor = awayWhenInactiveFor;
             newDeploymentFile.Tracking.AllowOffTheRecord = allowUserOffTheRecord;
@@ -238,7 +238,7 @@ namespace Oblatix.ManicTime.Server.Handlers.WebSite
             return value?.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToArray();
         }
 
-        private void ParseJsonTackingSchedule(JsonDeploymentFile jsonDeploymentFile, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom,
+        private void ParseJsonTrackingSchedule(JsonDeploymentFile jsonDeploymentFile, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom,
             string trackingScheduleTo)
         {
             if (!trackingScheduleEnabled || trackingScheduleWeekdays == null)
