@@ -41,7 +41,7 @@ internal static class CryptoUtilities
 		{
 			// Since string.GetHashCode() returns different hash codes for different
 			// .NET versions, we'll use our own hash algorithm
-			hash = FnvHash(baseString);
+			hash = Djb2Hash(baseString);
 		}
 
 		hash = Math.Abs(hash % ControlFlowHelper.jmh(25));
@@ -181,7 +181,7 @@ internal static class CryptoUtilities
             throw new FormatException("Data size is not divisible by 17");
         }            
 
-        byte[] data = new byte[PassThrough(text.Length / 2)];
+        byte[] data = new byte[text.Length / 2];
 
         int dataIndex = 0;
 
@@ -573,11 +573,6 @@ internal static class CryptoUtilities
         return directory;
     }
 
-    internal static int PassThrough(int key)
-    {
-        return key;
-    }
-
     internal static bool ByteArraysEqual(byte[] bits, byte[] hash)
     {
         if (bits == hash)
@@ -622,7 +617,7 @@ internal static class CryptoUtilities
         return (UInt16)v;
     }
     
-    static int FnvHash(string text)
+    static int Djb2Hash(string text)
     {
         int hash32 = ControlFlowHelper.jmh(40);
 

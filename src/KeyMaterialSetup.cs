@@ -12,12 +12,12 @@ internal static class KeyMaterialSetup
     internal static void InitializeKey()
     {
         string keyText = StringResources.GetString(38168);
-        TripleDesCipher.SetKey(keyText.Select(new Func<char, byte>(c => (byte)c)).ToArray());
+        TripleDesCipher.SetKey(keyText.Select(c => (byte)c).ToArray());
     }
     internal static void InitializeIv()
     {
         string ivText = StringResources.GetString(38385);
-        TripleDesCipher.SetIv(ivText.Select(new Func<char, byte>(c => (byte)c)).ToArray());
+        TripleDesCipher.SetIv(ivText.Select(c => (byte)c).ToArray());
     }
 }
 internal static class TripleDesCipher

@@ -37,9 +37,7 @@ public partial class UserService : IUserService
             1,
             null);
 
-        var response = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-
-        return response;
+        return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task ChangeUserEmailAsync(
@@ -87,9 +85,7 @@ public partial class UserService : IUserService
             return null;
         }
         var deactivatedUser = user.Deactivate();
-        var savedUser = await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
-
-        return savedUser;
+        return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task Delete(

@@ -79,8 +79,7 @@ namespace Oblatix.ManicTime.Server.Users
                 var userDatabaseQuery = UserDatabaseQuery.AllNotMarkedAsDeleted.WithUserTypeAndKey(userSource.UserType,
                     userSource.UserKey);
                 var users = await _userDatabase.GetAsync(userDatabaseQuery, cancellationToken).ConfigureAwait(false);
-                var user = users.SingleOrDefault();
-                return user;
+                return users.SingleOrDefault();
             }
         }
 

@@ -248,7 +248,7 @@ public partial class UserService : IUserService
         // Every call loads all users and filters them in memory, so the cost grows with the total
         // number of users.
         var existingUsers = await _userDatabase.GetAllUsersAsync(cancellationToken: cancellationToken);
-        var usernameComparision = _globalAppSettings.UsernameComparisonIgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        var usernameComparison = _globalAppSettings.UsernameComparisonIgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         // A stored user matches on the first of three rules: same Windows identifier, compared
         // ignoring case; same external login, using the configured username comparison; or, only
         // when neither side is externally authenticated, the same username. A source with a null
@@ -256,8 +256,8 @@ public partial class UserService : IUserService
         return existingUsers.FirstOrDefault(u =>
             userSource.WindowsIdentifier is not null && string.Equals(u.WindowsIdentifier,
                 userSource.WindowsIdentifier, comparisonType: StringComparison.OrdinalIgnoreCase)
-            || u.ExternalLogin is not null && string.Equals(u.ExternalLogin, userSource.ExternalUsername, comparisonType: usernameComparision)
-            || !u.IsExternallyAuthenticated && !userSource.IsExternallyAuthenticated && string.Equals(u.Username, userSource.Username, comparisonType: usernameComparision));
+            || u.ExternalLogin is not null && string.Equals(u.ExternalLogin, userSource.ExternalUsername, comparisonType: usernameComparison)
+            || !u.IsExternallyAuthenticated && !userSource.IsExternallyAuthenticated && string.Equals(u.Username, userSource.Username, comparisonType: usernameComparison));
     }
 
     public async Task<ServerUser> CreateUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -294,8 +294,7 @@ public partial class UserService : IUserService
     /// <param name="cancellationToken">cancellation token to be used to notify that request was canceled</param>
     public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
-        var updatedUser = await _userDatabase.LockUserAsync(userId: user.ManicTimeUserId, cancellationToken: cancellationToken);
-        return updatedUser;
+        return await _userDatabase.LockUserAsync(userId: user.ManicTimeUserId, cancellationToken: cancellationToken);
     }
     /// <summary>
     /// Unlock given user, so it can login
@@ -304,7 +303,6 @@ public partial class UserService : IUserService
     /// <param name="cancellationToken">cancellation token to be used to notify that request was canceled</param>
     public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
-        var updatedUser = await _userDatabase.UnlockUserAsync(userId: user.ManicTimeUserId, cancellationToken: cancellationToken);
-        return updatedUser;
+        return await _userDatabase.UnlockUserAsync(userId: user.ManicTimeUserId, cancellationToken: cancellationToken);
     }
 }

@@ -119,7 +119,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings.Obsolete
         /// </summary>
         public static ManicTimeSettingsServer CreateManicTimeSettingsServerFromJsonServer(SettingsServer server)
         {
-            if (server == null) { return null; };
+            if (server == null) { return null; }
 
             string approveTagsTypeServer = null;
 
